@@ -182,8 +182,9 @@ namespace VALRELIO.Services.GSqlWraper
                 // after a successful load are not seen.
                 if (_bizConfigXmlDoc == null && BizConfigFileName != null && File.Exists(BizConfigFileName))
                 {
-                    _bizConfigXmlDoc = new XmlDocument();
-                    _bizConfigXmlDoc.Load(BizConfigFileName);
+                    XmlDocument xmlDoc = new XmlDocument();
+                    xmlDoc.Load(BizConfigFileName);
+                    _bizConfigXmlDoc = xmlDoc;
                 }
                 return _bizConfigXmlDoc;
             }
@@ -197,8 +198,9 @@ namespace VALRELIO.Services.GSqlWraper
                 // can be found.
                 if (_valrelioConfigXmlDoc == null && ValrelioConfigFileName != null && File.Exists(ValrelioConfigFileName))
                 {
-                    _valrelioConfigXmlDoc = new XmlDocument();
-                    _valrelioConfigXmlDoc.Load(ValrelioConfigFileName);
+                    XmlDocument xmlDoc = new XmlDocument();
+                    xmlDoc.Load(ValrelioConfigFileName);
+                    _valrelioConfigXmlDoc = xmlDoc;
                 }
                 return _valrelioConfigXmlDoc;
             }

@@ -44,12 +44,10 @@ namespace VALRELIO.Services.GSqlWraper
             {
                 return;
             }
-            // The lookup uses the name before normalisation, so "@id" is not matched against an
-            // existing ":id" and would be added a second time.
-            int k = Parameters.IndexOf(parameter.ParameterName);
+            string index = CheckKey(parameter.ParameterName);
+            int k = Parameters.IndexOf(index);
             if (k == -1)
             {
-                string index = CheckKey(parameter.ParameterName);
                 parameter.ParameterName = index;
                 Parameters.Add(parameter);
             }
@@ -162,13 +160,8 @@ namespace VALRELIO.Services.GSqlWraper
             int index = this.Parameters.IndexOf(key);
             if (index == -1)
             {
-                // For a new parameter, direction is applied only when the value is non-null and a
-                // DbType is given; otherwise the parameter keeps its default direction. An
-                // existing parameter always gets the direction.
-                if (value != System.DBNull.Value && dbType.HasValue)
-                {
-                    newParameter.Direction = direction;
-                }
+                // A new parameter gets the direction, as an existing one does.
+                newParameter.Direction = direction;
                 if (size.HasValue)
                 {
                     newParameter.Size = size.Value;

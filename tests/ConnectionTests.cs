@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Reflection;
+using System.Xml;
 using VALRELIO.Runtime.GSql.Client.ADO;
 using VALRELIO.Services.GSqlWraper;
 using Xunit;
@@ -25,6 +28,30 @@ namespace VALRELIO.Services.GSqlWraper.Tests
         {
             Exception error = Assert.Throws<Exception>(() => LiteConnection.GetGSqlConnection("missing"));
             Assert.Contains("missing", error.Message);
+        }
+
+        [Fact]
+        public void MalformedConfigThrowsOnEveryAccess()
+        {
+            FieldInfo fileName = typeof(Configuration).GetField("_bizConfigFileName", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo xmlDoc = typeof(Configuration).GetField("_bizConfigXmlDoc", BindingFlags.NonPublic | BindingFlags.Static);
+            object loadedName = fileName.GetValue(null);
+            object loadedDoc = xmlDoc.GetValue(null);
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "<valrelio><ds>");
+            fileName.SetValue(null, path);
+            xmlDoc.SetValue(null, null);
+            try
+            {
+                Assert.Throws<XmlException>(() => Configuration.BizConfigXmlDoc);
+                Assert.Throws<XmlException>(() => Configuration.BizConfigXmlDoc);
+            }
+            finally
+            {
+                fileName.SetValue(null, loadedName);
+                xmlDoc.SetValue(null, loadedDoc);
+                File.Delete(path);
+            }
         }
 
         [Fact]
