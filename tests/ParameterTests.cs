@@ -13,6 +13,34 @@ namespace VALRELIO.Services.GSqlWraper.Tests
         }
 
         [Fact]
+        public void NameFormsReachOneParameterAndOutputValuesComeBack()
+        {
+            LiteDB.ExecuteNonQuery("create or replace procedure job8_double(in p_in int, out p_out int) begin set p_out = p_in * 2; select p_in; end", null);
+            object raw = null;
+            int doubled = 0;
+
+            int last = LiteDB.ExecuteScalar<int>("select :x", p =>
+            {
+                p.AddWithValue("x", 1);
+                p.AddWithValue("@x", 2);
+                p.AddWithValue(":x", 3);
+            });
+            LiteDB.ExecuteProDataSet("job8_double", p =>
+            {
+                p.AddWithValue("p_in", 21);
+                p.AddWithValue("@p_out", null, ParameterDirection.Output);
+            }, o =>
+            {
+                raw = o.GetValue(":p_out");
+                doubled = o.GetValue<int>("p_out");
+            });
+
+            Assert.Equal(3, last);
+            Assert.Equal(42, System.Convert.ToInt32(raw));
+            Assert.Equal(42, doubled);
+        }
+
+        [Fact]
         public void ParameterObjectNamedWithAtSetsTheExistingColonParameter()
         {
             GSqlParameterCollection parameters = Map(p =>
