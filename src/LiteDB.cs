@@ -24,12 +24,14 @@ namespace VALRELIO.Services.GSqlWraper
         public static bool TestConnect(string providerName, string databaseType, string dataSource, string initialCatalog, string userId, string password)
         {
             // The method never returns false. A failed Open throws to the caller. The connection
-            // is closed but never disposed.
-            GSqlConnection gSqlConnection = LiteConnection.GetGSqlConnection(providerName, databaseType, dataSource, initialCatalog, userId, password);
-            gSqlConnection.Open();
-            if (gSqlConnection.State == ConnectionState.Open)
+            // is disposed either way.
+            using (GSqlConnection gSqlConnection = LiteConnection.GetGSqlConnection(providerName, databaseType, dataSource, initialCatalog, userId, password))
             {
-                gSqlConnection.Close();
+                gSqlConnection.Open();
+                if (gSqlConnection.State == ConnectionState.Open)
+                {
+                    gSqlConnection.Close();
+                }
             }
             return true;
         }
@@ -444,8 +446,7 @@ namespace VALRELIO.Services.GSqlWraper
                 try
                 {
                     // The null check is inside the try, so the catch and finally blocks run for it
-                    // as well. In that case, conn.Close() in finally is called on null and throws
-                    // NullReferenceException, which replaces this ArgumentNullException.
+                    // as well.
                     if (conn == null)
                     {
                         throw new ArgumentNullException("GSqlDataAccessFactory.GetConnection", "数据库初始化失败，连接串：" + dsName);
@@ -465,10 +466,10 @@ namespace VALRELIO.Services.GSqlWraper
                     result = gSqlCommand.ExecuteNonQuery();
                     if (gSqlTransaction != null)
                     {
-                        // The commit happens before output parameters are read. If outputMapper
-                        // throws, the catch calls Rollback on a transaction that is already
-                        // committed.
+                        // The commit happens before output parameters are read. A committed
+                        // transaction is not rolled back when outputMapper throws.
                         gSqlTransaction.Commit();
+                        gSqlTransaction = null;
                     }
                     // Output parameters are read after execution while the connection is still
                     // open. This differs from the reader-based methods, which read them after
@@ -489,7 +490,10 @@ namespace VALRELIO.Services.GSqlWraper
                 }
                 finally
                 {
-                    conn.Close();
+                    if (conn != null)
+                    {
+                        conn.Close();
+                    }
                 }
             }
             return result;
@@ -648,10 +652,8 @@ namespace VALRELIO.Services.GSqlWraper
                     outputMapper(set);
                 }
             }
-            // Only a null reference gives default(T). DBNull.Value is not null, so it goes on to
-            // the conversions below: for string it becomes "", and for other types
-            // Convert.ChangeType throws.
-            if (obj == null)
+            // No value and a database NULL both give default(T), which is null for string.
+            if (obj == null || obj == DBNull.Value)
             {
                 return default(T);
             }
@@ -661,9 +663,8 @@ namespace VALRELIO.Services.GSqlWraper
             {
                 return (T)(object)obj.ToString();
             }
-            // ChangeType cannot target Nullable<T>. For example T = int? throws
-            // InvalidCastException even when the value is an int.
-            return (T)Convert.ChangeType(obj, typeof(T));
+            // ChangeType cannot target Nullable<T>, so T = int? converts to int.
+            return (T)Convert.ChangeType(obj, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
 
         /// <summary>

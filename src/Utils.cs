@@ -84,13 +84,13 @@ namespace VALRELIO.Services.GSqlWraper
             }
             try
             {
-                // A type mismatch, such as a decimal read as long, returns default(T) silently
-                // instead of throwing.
+                // A type mismatch, such as a decimal read as long, is converted; a value that
+                // cannot be converted throws.
                 return (T)value;
             }
             catch (System.Exception)
             {
-                return default(T);
+                return (T)System.Convert.ChangeType(value, System.Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
             }
         }
 

@@ -77,6 +77,9 @@ namespace VALRELIO.Services.GSqlWraper.Tests
             Assert.Equal(3, LiteDB.ExecuteScalar<int>("select count(*) from job4", null));
             Assert.Equal("b", LiteDB.ExecuteScalar<string>("select name from job4 where id = :id", p => p.AddWithValue(":id", 2)));
             Assert.Equal("c", LiteDB.ExecuteProScalar<string>("job4_name", p => p.AddWithValue("p_id", 3)));
+            Assert.Null(LiteDB.ExecuteScalar<string>("select note from job4 where id = 1", null));
+            Assert.Equal(3, LiteDB.ExecuteScalar<int?>("select count(*) from job4", null));
+            Assert.Equal(0, LiteDB.ExecuteScalar<int>("select max(id) from job4 where id > 3", null));
         }
 
         [Fact]

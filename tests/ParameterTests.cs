@@ -18,6 +18,7 @@ namespace VALRELIO.Services.GSqlWraper.Tests
             LiteDB.ExecuteNonQuery("create or replace procedure job8_double(in p_in int, out p_out int) begin set p_out = p_in * 2; select p_in; end", null);
             object raw = null;
             int doubled = 0;
+            long wide = 0;
 
             int last = LiteDB.ExecuteScalar<int>("select :x", p =>
             {
@@ -33,11 +34,13 @@ namespace VALRELIO.Services.GSqlWraper.Tests
             {
                 raw = o.GetValue(":p_out");
                 doubled = o.GetValue<int>("p_out");
+                wide = o.GetValue<long>("p_out");
             });
 
             Assert.Equal(3, last);
             Assert.Equal(42, System.Convert.ToInt32(raw));
             Assert.Equal(42, doubled);
+            Assert.Equal(42, wide);
         }
 
         [Fact]
