@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using VALRELIO.Runtime.GSql.Client.ADO;
 
 /*
@@ -16,7 +18,7 @@ namespace VALRELIO.Services.GSqlWraper
     /// <summary>
     /// 序列生成器, GTP的版本需要在相应的库建立一个GTP_SEQUENCE的表
     /// 表结构为
-    ///   NAME varchar2(200) not null,
+    ///   NAME varchar2(200) not null primary key,
     ///   VALUE number(10) not null
     /// </summary>
     public class SequenceGenerator
@@ -76,7 +78,7 @@ namespace VALRELIO.Services.GSqlWraper
         /// <summary>缓数据结构,缓存最近使用的序列名称，避免反复访问数据库
         /// 初始容量60，一个序列名称对应一个key</summary>
         private IDictionary<string, SequenceInfoPool> _cachedSequences
-            = new Dictionary<string, SequenceInfoPool>(60);
+            = new ConcurrentDictionary<string, SequenceInfoPool>(Environment.ProcessorCount, 60);
 
         /// <summary>从内存取下一个值(默认1,内存耗尽时每次加载入新值，会消耗时间)</summary>
         public long GetNextSequence(string sequenceName)
@@ -87,9 +89,9 @@ namespace VALRELIO.Services.GSqlWraper
         public long GetNextSequence(string sequenceName, int count)
         {
             SequenceInfoPool pool = null;
-            // Double-checked lookup: the first TryGetValue runs without the lock while another
-            // thread may be adding to the Dictionary; the second check under the lock stops two
-            // pools from being created for one name.
+            // Double-checked lookup: the first TryGetValue runs without the lock, which the
+            // concurrent dictionary allows while another thread adds; the second check under the
+            // lock stops two pools from being created for one name.
             if (!_cachedSequences.TryGetValue(sequenceName, out pool) || pool == null)
             {
                 lock (_cachedSequences)
@@ -305,7 +307,17 @@ namespace VALRELIO.Services.GSqlWraper
                     {
                         long maxV = this._poolSize;
                         this._maxId = maxV;
-                        this.Insert(maxV);
+                        try
+                        {
+                            this.Insert(maxV);
+                        }
+                        catch (DbException)
+                        {
+                            // Another generator inserted the name first (NAME is the key), so the
+                            // block after its own is reserved.
+                            this._maxId = this.UpdateAndGetMax(this._poolSize);
+                            minID = this._maxId - this._poolSize + 1;
+                        }
                     }
                     return minID;
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace VALRELIO.Services.GSqlWraper.Tests
@@ -57,6 +58,25 @@ namespace VALRELIO.Services.GSqlWraper.Tests
             Assert.Equal(6, second.GetNextSequence(name));
             Assert.Equal(2, first.GetNextSequence(name));
             Assert.Equal(10, Stored("VALRELIO_SEQUENCE", "NAME", "VALUE", name));
+
+            // Two generators that start a new name at the same moment still get different blocks;
+            // a few rounds, as the two must meet between the exists check and the insert.
+            for (int round = 0; round < 8; round++)
+            {
+                string together = NewName();
+                long[] firsts = new long[2];
+                using (Barrier barrier = new Barrier(2))
+                {
+                    Thread[] threads = new[] { first, second }.Select((generator, i) => new Thread(() =>
+                    {
+                        barrier.SignalAndWait();
+                        firsts[i] = generator.GetNextSequence(together);
+                    })).ToArray();
+                    Array.ForEach(threads, t => t.Start());
+                    Array.ForEach(threads, t => t.Join());
+                }
+                Assert.Equal(new long[] { 1, 6 }, firsts.OrderBy(id => id));
+            }
         }
 
         [Fact]
