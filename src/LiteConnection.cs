@@ -76,7 +76,8 @@ namespace VALRELIO.Services.GSqlWraper
         }
 
         /// <summary>
-        /// The cache is a plain Dictionary with no lock, keyed by the already defaulted name.
+        /// The cache is a plain Dictionary, read and written under its lock, keyed by the already
+        /// defaulted name.
         /// Entries are never evicted, so config file changes are not seen until the process
         /// restarts.
         /// </summary>
@@ -85,9 +86,12 @@ namespace VALRELIO.Services.GSqlWraper
         {
             // A cache hit returns the same DbConfigItem instance each time, so changing its
             // properties affects every later caller.
-            if (_dataSourceConnectionStrings.ContainsKey(dataSourceName))
+            lock (_dataSourceConnectionStrings)
             {
-                return _dataSourceConnectionStrings[dataSourceName];
+                if (_dataSourceConnectionStrings.ContainsKey(dataSourceName))
+                {
+                    return _dataSourceConnectionStrings[dataSourceName];
+                }
             }
             XmlNamespaceManager nsmgr = null;
             //先优先从业务中获取数据源，如果不存在，则从gtp中获取数据源
@@ -167,12 +171,15 @@ namespace VALRELIO.Services.GSqlWraper
 
             DbConfigItem dbConnectionString = new DbConfigItem(providerName, dbType, propertyStr);
             // Two threads can both miss the cache and parse the file; removing the entry before
-            // adding avoids a duplicate-key exception on the second add.
-            if (_dataSourceConnectionStrings.ContainsKey(dataSourceName))
+            // adding, under the lock, avoids a duplicate-key exception on the second add.
+            lock (_dataSourceConnectionStrings)
             {
-                _dataSourceConnectionStrings.Remove(dataSourceName);
+                if (_dataSourceConnectionStrings.ContainsKey(dataSourceName))
+                {
+                    _dataSourceConnectionStrings.Remove(dataSourceName);
+                }
+                _dataSourceConnectionStrings.Add(dataSourceName, dbConnectionString);
             }
-            _dataSourceConnectionStrings.Add(dataSourceName, dbConnectionString);
             return dbConnectionString;
         }
 
