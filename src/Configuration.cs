@@ -21,15 +21,15 @@ namespace VALRELIO.Services.GSqlWraper
 
         private static string _getThisAssemblyBinDir()
         {
-            string text = typeof(Configuration).Assembly.CodeBase;
-            if (text.ToLower().StartsWith("file:///"))
+            string codeBase = typeof(Configuration).Assembly.CodeBase;
+            if (codeBase.ToLower().StartsWith("file:///"))
             {
-                text = text.Substring(8);
+                codeBase = codeBase.Substring(8);
             }
-            text = text.Replace("/", "\\");
+            codeBase = codeBase.Replace("/", "\\");
             // The trailing separator is kept (LastIndexOf + 1). If no backslash is found,
             // LastIndexOf returns -1 and the result is an empty string.
-            return text.Substring(0, text.LastIndexOf("\\") + 1);
+            return codeBase.Substring(0, codeBase.LastIndexOf("\\") + 1);
         }
 
         /// <summary>
@@ -63,54 +63,54 @@ namespace VALRELIO.Services.GSqlWraper
         {
             // If _getEntityFrameworkModulesDir returns null, Path.Combine throws
             // ArgumentNullException, so the steps below are never reached.
-            string text = Path.Combine(_getEntityFrameworkModulesDir(), "biz.config");
-            if (File.Exists(text))
+            string fileName = Path.Combine(_getEntityFrameworkModulesDir(), BIZ_CONFIG_FILE);
+            if (File.Exists(fileName))
             {
-                return text;
+                return fileName;
             }
-            string text2 = ConfigurationManager.AppSettings["root"];
-            if (!string.IsNullOrEmpty(text2))
+            string root = ConfigurationManager.AppSettings["root"];
+            if (!string.IsNullOrEmpty(root))
             {
-                text = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, text2, "biz", "biz.config");
-                if (File.Exists(text))
+                fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, root, "biz", BIZ_CONFIG_FILE);
+                if (File.Exists(fileName))
                 {
-                    return text;
+                    return fileName;
                 }
             }
             // A missing "config" setting falls back to "", so this probe is the base directory
             // itself. The base-directory probes further down then repeat the same two paths.
-            string text3 = ConfigurationManager.AppSettings["config"] ?? "";
-            text = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, text3, "biz.config");
-            if (File.Exists(text))
+            string configDir = ConfigurationManager.AppSettings["config"] ?? "";
+            fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, configDir, BIZ_CONFIG_FILE);
+            if (File.Exists(fileName))
             {
-                return text;
+                return fileName;
             }
             // At each location, "valrelio.config" is accepted as the business config when
             // "biz.config" is absent. Keep this biz-then-valrelio order.
-            text = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, text3, "valrelio.config");
-            if (File.Exists(text))
+            fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, configDir, VALRELIO_SYS_CONFIG_FILE);
+            if (File.Exists(fileName))
             {
-                return text;
+                return fileName;
             }
-            text = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "biz.config");
-            if (File.Exists(text))
+            fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, BIZ_CONFIG_FILE);
+            if (File.Exists(fileName))
             {
-                return text;
+                return fileName;
             }
-            text = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "valrelio.config");
-            if (File.Exists(text))
+            fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, VALRELIO_SYS_CONFIG_FILE);
+            if (File.Exists(fileName))
             {
-                return text;
+                return fileName;
             }
-            text = Path.Combine(_getThisAssemblyBinDir(), "biz.config");
-            if (File.Exists(text))
+            fileName = Path.Combine(_getThisAssemblyBinDir(), BIZ_CONFIG_FILE);
+            if (File.Exists(fileName))
             {
-                return text;
+                return fileName;
             }
-            text = Path.Combine(_getThisAssemblyBinDir(), "valrelio.config");
-            if (File.Exists(text))
+            fileName = Path.Combine(_getThisAssemblyBinDir(), VALRELIO_SYS_CONFIG_FILE);
+            if (File.Exists(fileName))
             {
-                return text;
+                return fileName;
             }
             // Null means no file was found. Callers must treat null as "no business
             // configuration".
@@ -130,16 +130,16 @@ namespace VALRELIO.Services.GSqlWraper
             // "valrelio.config". A file in a closer folder wins over one higher up.
             for (DirectoryInfo directoryInfo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); directoryInfo != null; directoryInfo = directoryInfo.Parent)
             {
-                string text = Path.Combine(directoryInfo.FullName, "valrelio.config");
-                if (File.Exists(text))
+                string fileName = Path.Combine(directoryInfo.FullName, VALRELIO_SYS_CONFIG_FILE);
+                if (File.Exists(fileName))
                 {
-                    return text;
+                    return fileName;
                 }
             }
-            string text2 = Path.Combine(_getThisAssemblyBinDir(), "valrelio.config");
-            if (File.Exists(text2))
+            string binDirFileName = Path.Combine(_getThisAssemblyBinDir(), VALRELIO_SYS_CONFIG_FILE);
+            if (File.Exists(binDirFileName))
             {
-                return text2;
+                return binDirFileName;
             }
             return null;
         }
