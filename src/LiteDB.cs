@@ -111,12 +111,12 @@ namespace VALRELIO.Services.GSqlWraper
         {
             // The instance is built before the query runs. If no row is read, default(T) is
             // returned, which is null for reference types.
-            T val = new T();
-            if (!ExecuteAndHydrateInstance(CommandType.Text, val, gsql, recordMappers, parameterMapper, outputMapper, dsName, gSqlConn))
+            T instance = new T();
+            if (!ExecuteAndHydrateInstance(CommandType.Text, instance, gsql, recordMappers, parameterMapper, outputMapper, dsName, gSqlConn))
             {
                 return default(T);
             }
-            return val;
+            return instance;
         }
 
         /// <summary>
@@ -132,12 +132,12 @@ namespace VALRELIO.Services.GSqlWraper
         /// <returns></returns>
         public static T ExecuteProAndGetInstance<T>(string procedureName, RecordMapper<T>[] recordMappers, ParameterMapper parameterMapper, OutputParameterMapper outputMapper = null, string dsName = "default", GSqlConnection gSqlConn = null) where T : new()
         {
-            T val = new T();
-            if (!ExecuteAndHydrateInstance(CommandType.StoredProcedure, val, procedureName, recordMappers, parameterMapper, outputMapper, dsName, gSqlConn))
+            T instance = new T();
+            if (!ExecuteAndHydrateInstance(CommandType.StoredProcedure, instance, procedureName, recordMappers, parameterMapper, outputMapper, dsName, gSqlConn))
             {
                 return default(T);
             }
-            return val;
+            return instance;
         }
 
         /// <summary>
@@ -530,13 +530,13 @@ namespace VALRELIO.Services.GSqlWraper
                 gSqlCommand = CreateCommand(conn, gsql, cmdType, parameterMapper);
                 using (IDataReader dataReader = gSqlCommand.ExecuteReader())
                 {
-                    // num selects the mapper for each result set in turn. Result sets beyond
-                    // recordMappers.Length are skipped. An empty recordMappers array reads
+                    // resultIndex selects the mapper for each result set in turn. Result sets
+                    // beyond recordMappers.Length are skipped. An empty recordMappers array reads
                     // nothing.
-                    int num = 0;
+                    int resultIndex = 0;
                     do
                     {
-                        if (num >= recordMappers.Length)
+                        if (resultIndex >= recordMappers.Length)
                         {
                             break;
                         }
@@ -544,11 +544,11 @@ namespace VALRELIO.Services.GSqlWraper
                         {
                             // Each row creates a new instance, and the rows of all result sets go
                             // into the same list in order.
-                            T val = new T();
-                            recordMappers[num](dataReader, val);
-                            instanceList.Add(val);
+                            T instance = new T();
+                            recordMappers[resultIndex](dataReader, instance);
+                            instanceList.Add(instance);
                         }
-                        num++;
+                        resultIndex++;
                     }
                     while (dataReader.NextResult());
                     dataReader.Close();
@@ -598,19 +598,19 @@ namespace VALRELIO.Services.GSqlWraper
                     // Every row of every mapped result set is applied to the same single instance,
                     // so later rows overwrite earlier values. The result becomes true as soon as
                     // any row is read.
-                    int num = 0;
+                    int resultIndex = 0;
                     do
                     {
-                        if (num >= recordMappers.Length)
+                        if (resultIndex >= recordMappers.Length)
                         {
                             break;
                         }
                         while (dataReader.Read())
                         {
-                            recordMappers[num](dataReader, objectInstance);
+                            recordMappers[resultIndex](dataReader, objectInstance);
                             result = true;
                         }
-                        num++;
+                        resultIndex++;
                     }
                     while (dataReader.NextResult());
                     dataReader.Close();
@@ -628,12 +628,11 @@ namespace VALRELIO.Services.GSqlWraper
         private static T ExecuteScalar<T>(CommandType cmdType, string gsql, ParameterMapper parameterMapper, OutputParameterMapper outputMapper = null, string dsName = "default", GSqlConnection gSqlConn = null)
         {
             object obj;
-            GSqlConnection gSqlConnection;
             GSqlCommand gSqlCommand;
             // The connection is closed inside the using block, before output parameters are
             // mapped. This differs from ExecuteNonQuery, which reads them before its finally
             // block.
-            using (gSqlConnection = LiteConnection.GetGSqlConnection(dsName, gSqlConn))
+            using (GSqlConnection gSqlConnection = LiteConnection.GetGSqlConnection(dsName, gSqlConn))
             {
                 if (gSqlConnection == null)
                 {
