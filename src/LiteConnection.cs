@@ -39,8 +39,7 @@ namespace VALRELIO.Services.GSqlWraper
             // A null or empty name maps to "default", so "" and "default" share one cache entry.
             dataSourceName = string.IsNullOrEmpty(dataSourceName) ? "default" : dataSourceName;
             DbConfigItem dbConnectionString = GetConnectionStringFromConfigFile(dataSourceName);
-            GSqlConnection gsqlConnection = BuildGSqlConnection(dbConnectionString);
-            return gsqlConnection;
+            return BuildGSqlConnection(dbConnectionString);
         }
 
         private static GSqlConnection BuildGSqlConnection(DbConfigItem dbConfigItem)
@@ -218,16 +217,16 @@ namespace VALRELIO.Services.GSqlWraper
                 else
                 {
                     string port = "1521";
-                    string dataSource1 = dataSource;
+                    string host = dataSource;
                     // "host:1522" splits into host "host" and port "1522". A colon at position 0
                     // is ignored, and any third segment is dropped.
                     if (dataSource.IndexOf(":") > 0)
                     {
-                        string[] arrP = dataSource.Split(new char[] { ':' });
-                        dataSource1 = arrP[0];
-                        port = arrP[1];
+                        string[] hostAndPort = dataSource.Split(new char[] { ':' });
+                        host = hostAndPort[0];
+                        port = hostAndPort[1];
                     }
-                    nativeConnString = string.Format("{0}={1};Data Source=(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST={2})(PORT={3}))(CONNECT_DATA=(SID={4})));User Id={5};Password={6};", "NATIVE DATABASE", "Oracle", dataSource1, port, initialCatalog, userId, password);
+                    nativeConnString = string.Format("{0}={1};Data Source=(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST={2})(PORT={3}))(CONNECT_DATA=(SID={4})));User Id={5};Password={6};", "NATIVE DATABASE", "Oracle", host, port, initialCatalog, userId, password);
                 }
                 GSqlProviderFactory nProviderFactory = GSqlProviderFactory.GetDefaultProviderFactory(NativeDb.Oracle3);
 
