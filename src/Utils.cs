@@ -44,20 +44,20 @@ namespace VALRELIO.Services.GSqlWraper
             {
                 return;
             }
-            string index = CheckKey(parameter.ParameterName);
-            int k = Parameters.IndexOf(index);
-            if (k == -1)
+            string key = NormalizeKey(parameter.ParameterName);
+            int index = Parameters.IndexOf(key);
+            if (index == -1)
             {
-                parameter.ParameterName = index;
+                parameter.ParameterName = key;
                 Parameters.Add(parameter);
             }
             else
             {
-                Parameters[k].Value = parameter.Value;
+                Parameters[index].Value = parameter.Value;
             }
         }
 
-        static string CheckKey(string key)
+        static string NormalizeKey(string key)
         {
             if (!key.StartsWith(":"))
             {
@@ -72,12 +72,12 @@ namespace VALRELIO.Services.GSqlWraper
         /// <returns></returns>
         public object GetValue(string key)
         {
-            return _gSqlCommand.GetNativeParameter(CheckKey(key)).Value;
+            return _gSqlCommand.GetNativeParameter(NormalizeKey(key)).Value;
         }
 
         public T GetValue<T>(string key)
         {
-            var value = _gSqlCommand.GetNativeParameter(CheckKey(key)).Value;
+            var value = _gSqlCommand.GetNativeParameter(NormalizeKey(key)).Value;
             if (value == System.DBNull.Value)
             {
                 return default(T);
@@ -101,7 +101,7 @@ namespace VALRELIO.Services.GSqlWraper
                 // null becomes DBNull so the provider sends SQL NULL.
                 value = System.DBNull.Value;
             }
-            key = CheckKey(key);
+            key = NormalizeKey(key);
             int index = Parameters.IndexOf(key);
             if (index == -1)
             {
@@ -145,7 +145,7 @@ namespace VALRELIO.Services.GSqlWraper
             {
                 value = System.DBNull.Value;
             }
-            key = CheckKey(key);
+            key = NormalizeKey(key);
             var newParameter = new GSqlParameter
             {
                 ParameterName = key,
