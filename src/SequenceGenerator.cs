@@ -107,8 +107,7 @@ namespace VALRELIO.Services.GSqlWraper
             // not block each other.
             lock (pool)
             {
-                long next = pool.GetNext(count);
-                return next;
+                return pool.GetNext(count);
             }
         }
 
@@ -129,15 +128,7 @@ namespace VALRELIO.Services.GSqlWraper
             {
                 pool = new SequenceInfoPool(this, sequenceName, _poolSize, _sequenceTable, _sequenceTableNameField, _sequenceTableValueField);
             }
-            try
-            {
-                pool.Delete();
-            }
-            catch 
-            {
-                throw;
-            }
-
+            pool.Delete();
         }
 
         /// <summary>内部模拟应用服务体系的静态属性，以用跨类型跨模块共享一个static pool</summary>
@@ -167,7 +158,7 @@ namespace VALRELIO.Services.GSqlWraper
             private void _initSql(string sequenceTable, string sequenceTableNameField, string sequenceTableValueField)
             {
                 string seqTable;
-                if (null != sequenceTable && !string.IsNullOrEmpty(sequenceTable))
+                if (!string.IsNullOrEmpty(sequenceTable))
                 {
                     seqTable = sequenceTable;
                 }
@@ -294,37 +285,30 @@ namespace VALRELIO.Services.GSqlWraper
                 // the scalar query returns no value.
                 int existsCount = int.Parse(G_EXISTS);
 
-                try
+                if (existsCount > 0)
                 {
-                    if (existsCount > 0)
+                    this._maxId = this.UpdateAndGetMax(this._poolSize);
+                    // For example, a stored value of 100 with a pool of 50 becomes 150, and
+                    // the block is 101..150.
+                    minID = this._maxId - this._poolSize + 1;
+                }
+                else
+                {
+                    long maxV = this._poolSize;
+                    this._maxId = maxV;
+                    try
                     {
+                        this.Insert(maxV);
+                    }
+                    catch (DbException)
+                    {
+                        // Another generator inserted the name first (NAME is the key), so the
+                        // block after its own is reserved.
                         this._maxId = this.UpdateAndGetMax(this._poolSize);
-                        // For example, a stored value of 100 with a pool of 50 becomes 150, and
-                        // the block is 101..150.
                         minID = this._maxId - this._poolSize + 1;
                     }
-                    else
-                    {
-                        long maxV = this._poolSize;
-                        this._maxId = maxV;
-                        try
-                        {
-                            this.Insert(maxV);
-                        }
-                        catch (DbException)
-                        {
-                            // Another generator inserted the name first (NAME is the key), so the
-                            // block after its own is reserved.
-                            this._maxId = this.UpdateAndGetMax(this._poolSize);
-                            minID = this._maxId - this._poolSize + 1;
-                        }
-                    }
-                    return minID;
                 }
-                catch
-                {
-                    throw;
-                }
+                return minID;
             }
 
             /// <summary>从序列费表中删除某种类型名称的序列</summary>
