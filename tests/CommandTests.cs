@@ -34,9 +34,9 @@ namespace VALRELIO.Services.GSqlWraper.Tests
         [Fact]
         public void ExecuteNonQueryInsertsAndRollsBackAFailedTransaction()
         {
-            LiteDB.ExecuteNonQuery("create or replace table job3 (id int primary key, name varchar(20))", null);
+            LiteDB.ExecuteNonQuery("create or replace table nonquery_items (id int primary key, name varchar(20))", null);
 
-            int inserted = LiteDB.ExecuteNonQuery("insert into job3 values (:id1, :name1), (:id2, :name2)", p =>
+            int inserted = LiteDB.ExecuteNonQuery("insert into nonquery_items values (:id1, :name1), (:id2, :name2)", p =>
             {
                 p.AddWithValue(":id1", 1);
                 p.AddWithValue(":name1", "a");
@@ -45,20 +45,20 @@ namespace VALRELIO.Services.GSqlWraper.Tests
             });
             Assert.Equal(2, inserted);
 
-            Assert.ThrowsAny<Exception>(() => LiteDB.ExecuteNonQuery("insert into job3 values (3, 'c'); insert into job3 values (1, 'again')", null, true));
-            Assert.Equal(2, LiteDB.ExecuteScalar<int>("select count(*) from job3", null));
+            Assert.ThrowsAny<Exception>(() => LiteDB.ExecuteNonQuery("insert into nonquery_items values (3, 'c'); insert into nonquery_items values (1, 'again')", null, true));
+            Assert.Equal(2, LiteDB.ExecuteScalar<int>("select count(*) from nonquery_items", null));
         }
 
         [Fact]
         public void ExecuteProNonQueryReadsTheOutParameter()
         {
-            LiteDB.ExecuteNonQuery("create or replace table job3p (name varchar(20))", null);
-            LiteDB.ExecuteNonQuery("create or replace procedure job3p_add(in p_name varchar(20), out p_total int) begin insert into job3p values (p_name); select count(*) into p_total from job3p; end", null);
+            LiteDB.ExecuteNonQuery("create or replace table named_rows (name varchar(20))", null);
+            LiteDB.ExecuteNonQuery("create or replace procedure add_name(in p_name varchar(20), out p_total int) begin insert into named_rows values (p_name); select count(*) into p_total from named_rows; end", null);
             int total = 0;
 
             foreach (string name in new[] { "a", "b" })
             {
-                LiteDB.ExecuteProNonQuery("job3p_add", p =>
+                LiteDB.ExecuteProNonQuery("add_name", p =>
                 {
                     p.AddWithValue("p_name", name);
                     p.AddWithValue("p_total", null, ParameterDirection.Output);
@@ -71,25 +71,25 @@ namespace VALRELIO.Services.GSqlWraper.Tests
         [Fact]
         public void ExecuteScalarConvertsTheFirstValue()
         {
-            MakeTable("job4");
-            LiteDB.ExecuteNonQuery("create or replace procedure job4_name(in p_id int) select name from job4 where id = p_id", null);
+            MakeTable("scalar_items");
+            LiteDB.ExecuteNonQuery("create or replace procedure item_name(in p_id int) select name from scalar_items where id = p_id", null);
 
-            Assert.Equal(3, LiteDB.ExecuteScalar<int>("select count(*) from job4", null));
-            Assert.Equal("b", LiteDB.ExecuteScalar<string>("select name from job4 where id = :id", p => p.AddWithValue(":id", 2)));
-            Assert.Equal("c", LiteDB.ExecuteProScalar<string>("job4_name", p => p.AddWithValue("p_id", 3)));
-            Assert.Null(LiteDB.ExecuteScalar<string>("select note from job4 where id = 1", null));
-            Assert.Equal(3, LiteDB.ExecuteScalar<int?>("select count(*) from job4", null));
-            Assert.Equal(0, LiteDB.ExecuteScalar<int>("select max(id) from job4 where id > 3", null));
+            Assert.Equal(3, LiteDB.ExecuteScalar<int>("select count(*) from scalar_items", null));
+            Assert.Equal("b", LiteDB.ExecuteScalar<string>("select name from scalar_items where id = :id", p => p.AddWithValue(":id", 2)));
+            Assert.Equal("c", LiteDB.ExecuteProScalar<string>("item_name", p => p.AddWithValue("p_id", 3)));
+            Assert.Null(LiteDB.ExecuteScalar<string>("select note from scalar_items where id = 1", null));
+            Assert.Equal(3, LiteDB.ExecuteScalar<int?>("select count(*) from scalar_items", null));
+            Assert.Equal(0, LiteDB.ExecuteScalar<int>("select max(id) from scalar_items where id > 3", null));
         }
 
         [Fact]
         public void ExecuteDataSetFillsATable()
         {
-            MakeTable("job5");
-            LiteDB.ExecuteNonQuery("create or replace procedure job5_all() select id, name from job5 order by id", null);
+            MakeTable("dataset_items");
+            LiteDB.ExecuteNonQuery("create or replace procedure all_items() select id, name from dataset_items order by id", null);
 
-            DataSet data = LiteDB.ExecuteDataSet("select id, name from job5 where id >= :id order by id", p => p.AddWithValue(":id", 2));
-            DataSet all = LiteDB.ExecuteProDataSet("job5_all", null);
+            DataSet data = LiteDB.ExecuteDataSet("select id, name from dataset_items where id >= :id order by id", p => p.AddWithValue(":id", 2));
+            DataSet all = LiteDB.ExecuteProDataSet("all_items", null);
 
             Assert.Equal(new[] { "b", "c" }, data.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["name"]));
             Assert.Equal(3, all.Tables[0].Rows.Count);
@@ -98,28 +98,28 @@ namespace VALRELIO.Services.GSqlWraper.Tests
         [Fact]
         public void ExecuteAndGetInstanceHydratesFromEachResultSet()
         {
-            MakeTable("job6");
-            LiteDB.ExecuteNonQuery("create or replace procedure job6_get(in p_id int) begin select id, name from job6 where id = p_id; select count(*) as total from job6; end", null);
+            MakeTable("instance_items");
+            LiteDB.ExecuteNonQuery("create or replace procedure get_item(in p_id int) begin select id, name from instance_items where id = p_id; select count(*) as total from instance_items; end", null);
             RecordMapper<Item>[] mappers = { ReadItem, (r, item) => item.Total = r.Get<long>("total") };
 
-            Item item = LiteDB.ExecuteAndGetInstance("select id, name from job6 where id = :id; select count(*) as total from job6", mappers, p => p.AddWithValue(":id", 2));
-            Item fromProcedure = LiteDB.ExecuteProAndGetInstance("job6_get", mappers, p => p.AddWithValue("p_id", 3));
+            Item item = LiteDB.ExecuteAndGetInstance("select id, name from instance_items where id = :id; select count(*) as total from instance_items", mappers, p => p.AddWithValue(":id", 2));
+            Item fromProcedure = LiteDB.ExecuteProAndGetInstance("get_item", mappers, p => p.AddWithValue("p_id", 3));
 
             Assert.Equal((2, "b", 3L), (item.Id, item.Name, item.Total));
             Assert.Equal((3, "c", 3L), (fromProcedure.Id, fromProcedure.Name, fromProcedure.Total));
-            Assert.Null(LiteDB.ExecuteAndGetInstance<Item>("select id, name from job6 where id = :id", ReadItem, p => p.AddWithValue(":id", 9)));
+            Assert.Null(LiteDB.ExecuteAndGetInstance<Item>("select id, name from instance_items where id = :id", ReadItem, p => p.AddWithValue(":id", 9)));
         }
 
         [Fact]
         public void ExecuteAndGetInstanceListGivesAnObjectARow()
         {
-            MakeTable("job7");
-            LiteDB.ExecuteNonQuery("create or replace procedure job7_from(in p_id int) select id, name from job7 where id >= p_id order by id", null);
+            MakeTable("list_items");
+            LiteDB.ExecuteNonQuery("create or replace procedure items_from(in p_id int) select id, name from list_items where id >= p_id order by id", null);
             GSqlConnection conn = LiteConnection.GetGSqlConnection("default");
 
-            List<Item> items = LiteDB.ExecuteAndGetInstanceList<Item>("select id, name from job7 order by id", ReadItem, null);
-            List<Item> none = LiteDB.ExecuteAndGetInstanceList<Item>("select id, name from job7 where id > :id", ReadItem, p => p.AddWithValue(":id", 3), conn);
-            List<Item> fromProcedure = LiteDB.ExecuteProAndGetInstanceList<Item>("job7_from", ReadItem, p => p.AddWithValue("p_id", 2), conn);
+            List<Item> items = LiteDB.ExecuteAndGetInstanceList<Item>("select id, name from list_items order by id", ReadItem, null);
+            List<Item> none = LiteDB.ExecuteAndGetInstanceList<Item>("select id, name from list_items where id > :id", ReadItem, p => p.AddWithValue(":id", 3), conn);
+            List<Item> fromProcedure = LiteDB.ExecuteProAndGetInstanceList<Item>("items_from", ReadItem, p => p.AddWithValue("p_id", 2), conn);
 
             Assert.Equal(new[] { "a", "b", "c" }, items.Select(i => i.Name));
             Assert.Empty(none);
@@ -129,10 +129,10 @@ namespace VALRELIO.Services.GSqlWraper.Tests
         [Fact]
         public void FieldsReadNullsDefaultsAndOtherStoredTypes()
         {
-            MakeTable("job9");
+            MakeTable("field_items");
             List<string> seen = new List<string>();
 
-            LiteDB.ExecuteAndGetInstanceList<Item>("select note, (select count(*) from job9) as total from job9 order by id", (r, item) =>
+            LiteDB.ExecuteAndGetInstanceList<Item>("select note, (select count(*) from field_items) as total from field_items order by id", (r, item) =>
             {
                 seen.Add(r.IsDBNull("note") + ":" + r.Get("note", "none") + ":" + r.Get<int>("total"));
             }, null);

@@ -15,7 +15,7 @@ namespace VALRELIO.Services.GSqlWraper.Tests
         [Fact]
         public void NameFormsReachOneParameterAndOutputValuesComeBack()
         {
-            LiteDB.ExecuteNonQuery("create or replace procedure job8_double(in p_in int, out p_out int) begin set p_out = p_in * 2; select p_in; end", null);
+            LiteDB.ExecuteNonQuery("create or replace procedure double_it(in p_in int, out p_out int) begin set p_out = p_in * 2; select p_in; end", null);
             object raw = null;
             int doubled = 0;
             long wide = 0;
@@ -26,7 +26,7 @@ namespace VALRELIO.Services.GSqlWraper.Tests
                 p.AddWithValue("@x", 2);
                 p.AddWithValue(":x", 3);
             });
-            LiteDB.ExecuteProDataSet("job8_double", p =>
+            LiteDB.ExecuteProDataSet("double_it", p =>
             {
                 p.AddWithValue("p_in", 21);
                 p.AddWithValue("@p_out", null, ParameterDirection.Output);

@@ -95,13 +95,13 @@ namespace VALRELIO.Services.GSqlWraper.Tests
         [Fact]
         public void OwnTableAndFieldsWorkTheSame()
         {
-            LiteDB.ExecuteNonQuery("create or replace table job10_ids (seq_name varchar(200) not null, seq_value bigint not null)", null);
-            SequenceGenerator generator = new SequenceGenerator("job10_ids", 5, "seq_name", "seq_value");
+            LiteDB.ExecuteNonQuery("create or replace table custom_ids (seq_name varchar(200) not null, seq_value bigint not null)", null);
+            SequenceGenerator generator = new SequenceGenerator("custom_ids", 5, "seq_name", "seq_value");
 
             long[] ids = Enumerable.Range(0, 7).Select(i => generator.GetNextSequence("orders")).ToArray();
 
             Assert.Equal(Enumerable.Range(1, 7).Select(i => (long)i), ids);
-            Assert.Equal(10, Stored("job10_ids", "seq_name", "seq_value", "orders"));
+            Assert.Equal(10, Stored("custom_ids", "seq_name", "seq_value", "orders"));
         }
 
         [Fact]
